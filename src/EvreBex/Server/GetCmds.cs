@@ -57,7 +57,7 @@ namespace EvreBex.Server
                     new XAttribute("Name", cmdName),
                     args != null ? new XElement("Args",
                     args.Select((p) => {
-                        var splitted = p.Split(new[] { '=' });
+                        var splitted = p.Split(new[] { '=' }, 2);
                         if (splitted[1] == "?" || splitted[1] == "") {
                             if (cmdName.ToLower() == "settings") return null;
                             splitted[1] = "";
@@ -136,7 +136,7 @@ namespace EvreBex.Server
             if (args.Any())
                 return null;
 
-            return Log.GetAll().ToMultilineXmlComment("Log");
+            return (XElement)Log.GetAll().ToMultilineXmlComment("Log");
         }
 
         private static XElement list()

@@ -1,4 +1,4 @@
-using static U;
+using static EvreBex.Utils.U;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,0 +1,35 @@
+// Stand-in for the phone's Xamarin.Forms platform services: the app's Application and MainPage use
+// only GetAssemblies and RequestedTheme off a phone; the rest is not supported here.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace AppHost {
+    class PlatformServices : IPlatformServices {
+        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+        public OSAppTheme RequestedTheme => OSAppTheme.Unspecified;
+
+        public bool IsInvokeRequired => throw new NotSupportedException();
+        public string RuntimePlatform => throw new NotSupportedException();
+        public void BeginInvokeOnMainThread(Action action) => throw new NotSupportedException();
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => throw new NotSupportedException();
+        public string GetHash(string input) => throw new NotSupportedException();
+        public string GetMD5Hash(string input) => throw new NotSupportedException();
+        public void StartTimer(TimeSpan interval, Func<bool> callback) => throw new NotSupportedException();
+        public Ticker CreateTicker() => throw new NotSupportedException();
+        public Color GetNamedColor(string name) => throw new NotSupportedException();
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public void OpenUriAction(Uri uri) => throw new NotSupportedException();
+        public void QuitApplication() => throw new NotSupportedException();
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => throw new NotSupportedException();
+    }
+
+    class SystemResourcesProvider : ISystemResourcesProvider {
+        public IResourceDictionary GetSystemResources() => new ResourceDictionary();
+    }
+}
