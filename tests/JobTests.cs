@@ -263,6 +263,7 @@ namespace Tests {
                 Assert.True(LinkOpen());
                 Thread.Sleep(9000);
                 Assert.False(LinkOpen());
+                FPSettings.ReleaseCOMInactiveTimeOut = timeout;
 
                 Defs("<KeepFDAlive>1</KeepFDAlive>");
                 Reload();
