@@ -88,8 +88,6 @@ namespace Normevio {
 		/// Braces that the command string doubles are sent single.
 		/// </summary>
 		public byte[] SendCommand(bool getData, string command) {
-			if (port == null || !port.IsOpen)
-				throw new FPException(FPLibError.PORT_NOT_OPEN);
 			var text = TextEncoding.GetBytes(command.Replace("{{", "{").Replace("}}", "}"));
 			seq = (byte) (seq >= 0x7F ? 0x20 : seq + 1);
 			var frame = new List<byte> { STX, seq, text[0], (byte) ((text.Length - 1) >> 8), (byte) (text.Length - 1) };
