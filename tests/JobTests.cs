@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
@@ -190,6 +192,18 @@ namespace Tests {
             Get("settings(com=MyPrinter,tcp=0)");
             Assert.Equal("0", Get("ReadDateTime()").Code());
             Assert.True(LinkOpen());
+            var openBT = Client.OpenBT;
+            try {
+                Client.OpenBT = device => {
+                    var link = new AnonymousPipeServerStream(PipeDirection.Out);
+                    link.DisposeLocalCopyOfClientHandle();
+                    return Tuple.Create<Stream, Stream, Func<bool>, Func<bool>, Action>(link, link, () => true, () => false, link.Dispose);
+                };
+                Get("settings(com=Unplugged,tcp=0)");
+                Assert.Equal("30", Get("CloseReceipt()").Code());
+            } finally {
+                Client.OpenBT = openBT;
+            }
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using EvreBex.Common;
 using EvreBex.Common.type;
@@ -36,7 +38,7 @@ namespace Tests {
 
         [Fact]
         public void GetCmdStringBuildsEveryArgumentType() {
-            Load("<Command Name=\"T\" CmdByte=\"7B\"><Args>"
+            Load("<Command Name=\"T\" CmdByte=\"7B\"><Args><Arg Name=\"Lead\" Type=\"Text\"><Meta Compulsory=\"false\"/></Arg>"
                 + "<Arg Name=\"Hard\" Type=\"OptionHardcoded\" Value=\"H\"><Meta Compulsory=\"true\" NoSemiColumnSeparatorAfterIt=\"true\"/></Arg>"
                 + "<Arg Name=\"Txt\" Type=\"Text\" MaxLen=\"5\"/><Arg Name=\"Dec\" Type=\"Decimal\"/><Arg Name=\"D80\" Type=\"Decimal_plus_80h\"/>"
                 + "<Arg Name=\"Fmt\" Type=\"Decimal_with_format\" Format=\"0.00\"/><Arg Name=\"Fmt2\" Type=\"Decimal_with_format\" Format=\"0.00!\"/>"
@@ -137,7 +139,7 @@ namespace Tests {
             Assert.Equal(ErrorCode.ServWrongSerialPortConnSettings, Code(() => new FPSettings().Validate()));
             var s = new FPSettings { com = "BT", _keepPortOpen = "x", _test = "1", _keepPortOpenAlways = "1" };
             s.Validate();
-            Assert.Equal((true, true, false, true), (s.Valid, s.keepPortOpen, s.test, s.keepPortOpenAlways));
+            Assert.Equal((true, true, true, true), (s.Valid, s.keepPortOpen, s.test, s.keepPortOpenAlways));
         }
 
         [Fact]
@@ -168,6 +170,15 @@ namespace Tests {
             Assert.Equal("<x><Item2><Item2><Item2Child>2</Item2Child><Item2Child>3</Item2Child></Item2><Item1>1</Item1></Item2><Item1>a</Item1></x>",
                 new dt<string, dt<int, int[]>>("a", new dt<int, int[]>(1, new[] { 2, 3 })).ToXml("x").ToString(SaveOptions.DisableFormatting));
             Assert.Equal("<object><Item1>a</Item1></object>", new dt<string, dt<int, int>>("a", null).ToXml().ToString(SaveOptions.DisableFormatting));
+            Assert.Equal("<object><Item2>1</Item2><Item1><Item1Child>a</Item1Child><Item1Child /></Item1></object>",
+                new dt<string[], int>(new[] { "a", null }, 1).ToXml().ToString(SaveOptions.DisableFormatting));
+            Assert.Equal("<object><Item2>1</Item2><Item1>ServDefMissing</Item1></object>",
+                new dt<ErrorCode, int>(ErrorCode.ServDefMissing, 1).ToXml().ToString(SaveOptions.DisableFormatting));
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                Assert.False(s.Connect("127.0.0.1", ((IPEndPoint) closed.LocalEndpoint).Port, 2000));
             Assert.Equal("abc", "a\u0001b\uFEFFc\uD800".RemoveInvalidXMLChars());
         }
     }

@@ -390,9 +390,9 @@ namespace EvreBex.Lab {
 						//all ;chars right after a '&' char will also be skipped.. for now CancelSale after P
 						if(compulsoryCount > 0)
 							sb.Append(";");
-						// Removes the ';' just added when the argument at the previous compulsory
-						// index forbids a separator after it.
-						if(compulsoryCount > 0 && Args[compulsoryCount - 1].NoSemiColumnSeparatorAfterIt && sb.Length >= 2)
+						// Removes the ';' just added when the previous compulsory argument forbids a
+						// separator after it.
+						if(compulsoryCount > 0 && Args.Where(a => a.Compulsory).ElementAt(compulsoryCount - 1).NoSemiColumnSeparatorAfterIt && sb.Length >= 2)
 							sb.Remove(sb.Length - 1, 1);//remove last ;
 						compulsoryCount++;
 					}
@@ -505,8 +505,7 @@ namespace EvreBex.Lab {
 		}
 		/// <summary>
 		/// Replaces each "[0xHH]" with the character for that byte in the printer encoding and
-		/// returns how many were replaced. A parse error stops further replacements but keeps the
-		/// ones already made.
+		/// returns how many were replaced. An escape that is not hex is left as it is.
 		/// </summary>
 		private static int fix_hex_pattern(ref string r) {
 			int ind = 0;
@@ -516,11 +515,12 @@ namespace EvreBex.Lab {
 				// The search start moves forward one character on each pass, whatever matched.
 				while((ind = r.IndexOf("[0x", indSlf++)) > -1) {
 					if(r.Length >= ind + 5 + 1) {
-						if(r[ind + 5] == ']') {
+						byte hex;
+						if(r[ind + 5] == ']' && Byte.TryParse(r.Substring(ind + 3, 2), System.Globalization.NumberStyles.HexNumber, null, out hex)) {
 							var a = r.Substring(0, ind);
 							var str0x = r.Substring(ind + 3, 2);
 							var b = r.Substring(ind + 6);
-							var s = Normevio.FP.TextEncoding.GetString(new byte[] { Byte.Parse(str0x, System.Globalization.NumberStyles.HexNumber) });
+							var s = Normevio.FP.TextEncoding.GetString(new byte[] { hex });
 							r = a + s + b;
 							Log.Info("hex patern found. replacing 0x" + str0x + " with '" + s + "'");
 							count++;

@@ -141,12 +141,16 @@ namespace EvreBex.Server
 
             // Clients are keyed only by Id1, so all apps on one address share one Client and one
             // printer connection.
-            Client c = Find(client_id);
-            if (c == null)
+            Client c;
+            lock (All)
             {
-                c = new Client() { IPendp = req == null ? null : req.RemoteEndPoint, Id1 = client_id, Id2 = client_id2 };
+                c = Find(client_id);
+                if (c == null)
+                {
+                    c = new Client() { IPendp = req == null ? null : req.RemoteEndPoint, Id1 = client_id, Id2 = client_id2 };
 
-                All.Add(c);
+                    All.Add(c);
+                }
             }
             return c;
         }
@@ -176,8 +180,7 @@ namespace EvreBex.Server
         /// <returns> The client whose port is closed.null if no one has been disconnected</returns>
         internal Client WaitOthersCmdOnSameDeviceAndDisconnectHimOrGiveUp()
         {
-            // Only the last matching client closed is returned, and only if a close actually
-            // happened.
+            // Only the last matching client actually closed is returned.
             Client resp = null;
             bool isDisconnected = false;
 
@@ -220,8 +223,10 @@ namespace EvreBex.Server
                         if (Monitor.TryEnter(other.Sync_port_access, TimeSpan.FromMilliseconds(3666)))
                         {
                             try {
-                                isDisconnected = other.closeFPLast();
-                                resp = other;
+                                if (other.closeFPLast()) {
+                                    isDisconnected = true;
+                                    resp = other;
+                                }
                             } finally {
                                 Monitor.Exit(other.Sync_port_access);
                             }
@@ -413,7 +418,7 @@ namespace EvreBex.Server
         public static void ShutDownAll() {
             Log.Warn("Shut down all clients");
             // Errors from one client do not stop the rest from closing.
-            foreach (var c in All) {
+            foreach (var c in All.ToArray()) {
                 try {
                     c.ShutDown();
                 } catch { }

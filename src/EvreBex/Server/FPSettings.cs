@@ -112,9 +112,13 @@ namespace EvreBex.Server
             try
             {
                 keepPortOpen = int.Parse(_keepPortOpen) > 0;
-                test = int.Parse(_test) > 0;
             }
             catch { } /// not so important values 
+            try
+            {
+                test = int.Parse(_test) > 0;
+            }
+            catch { }
             try
             {
                 keepPortOpenAlways = int.Parse(_keepPortOpenAlways) > 0;

@@ -177,6 +177,8 @@ namespace EvreBex.Server
                 if (req.Method == "GET")
                 {
                     var im = GetCmds.Intercept(req.PathAndQuery, cl);
+                    if (im is string)
+                        return writeOutStr(null, (string)im, "text/html");
                     x = im as XElement;
                     if (x==null ||  x.Name != "Command")
                         return writeOutXml(null, null, x);
@@ -515,7 +517,7 @@ namespace EvreBex.Server
                                                     {
                                                         if (endChar[0] == '@')
                                                         {
-                                                            if (resultBytesList.Count >= 5 && resultBytesList[resultBytesList.LastIndexOf((byte)endChar[0]) + 1 - 5] == FP.STX)
+                                                            if (resultBytesList.LastIndexOf((byte)endChar[0]) >= 4 && resultBytesList[resultBytesList.LastIndexOf((byte)endChar[0]) + 1 - 5] == FP.STX)
                                                             {
                                                                 resultBytesList = resultBytesList.Take(resultBytesList.LastIndexOf((byte)endChar[0]) + 1).ToList();
                                                                 break;
@@ -639,9 +641,9 @@ namespace EvreBex.Server
                             throw new ServException(ErrorCode.FPException, te, "Reading byte from FP timed out.FPLibError:0x102")
                             { STE1 = 0, STE2 = 0, FPLibErrorCode = 0x102 };
                         }
-                        catch (IOException)
+                        catch (IOException e)
                         {
-
+                            throw new ServException(ErrorCode.ServSockConnectionFailed, e, "Port read or write failed. ");
                         }
                         catch (Exception e)
                         {

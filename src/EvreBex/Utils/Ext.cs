@@ -75,9 +75,11 @@ namespace EvreBex.Utils {
 
 		internal static Boolean Connect(this Socket s, String ip, Int32 port, Int32 timeout) {
 			var res = s.BeginConnect(ip, port, null, null);
-			// False when the attempt has not finished within timeout ms; the attempt keeps
-			// running.
-			return res.AsyncWaitHandle.WaitOne(timeout, true);
+			// False when the attempt has not finished within timeout ms (the attempt keeps
+			// running) or has failed.
+			if (!res.AsyncWaitHandle.WaitOne(timeout, true)) return false;
+			try { s.EndConnect(res); } catch (SocketException) { }
+			return s.Connected;
 		}
 
 		internal static void Send(this Socket s, params Byte[] bytes) {
@@ -137,7 +139,7 @@ namespace EvreBex.Utils {
 		};
 
 		public static Boolean IsSimpleType(this Type type) {
-			return type.IsPrimitive || _writeTypes.Contains(type);
+			return type.IsPrimitive || type.IsEnum || _writeTypes.Contains(type);
 		}
 		public static XElement ToXml(this Object input) {
 			return input.ToXml(null);
@@ -175,8 +177,9 @@ namespace EvreBex.Utils {
 			var Len = input.GetLength(0);
 			for (var i = 0; i < Len; i++) {
 				var val = input.GetValue(i);
-				// Items in an array property named Items become ItemsChild elements.
-				var child = IsSimpleType(val.GetType()) ? new XElement(name + "Child", val) : val.ToXml();
+				// Items in an array property named Items become ItemsChild elements; a null item an
+				// empty one.
+				var child = val == null || IsSimpleType(val.GetType()) ? new XElement(name + "Child", val) : val.ToXml();
 				res.Add(child);
 			}
 			return res;

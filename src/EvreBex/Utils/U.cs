@@ -67,7 +67,7 @@ namespace EvreBex.Utils {
 			Stream requestStream = request.GetRequestStream();
 			requestStream.Write(bytes, 0, bytes.Length);
 			requestStream.Close();
-			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+			using(HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 			if(response.StatusCode == HttpStatusCode.OK) {
 				Stream responseStream = response.GetResponseStream();
 				string result;
@@ -84,18 +84,18 @@ namespace EvreBex.Utils {
 		}
 
 		/// <summary>
-		/// A port replaces the literal 4444 in the whole URL, so a command text containing 4444 is
-		/// rewritten too. Null port or timeout keeps the default; the short overload waits 700 ms.
+		/// A port replaces the default 4444 in the URL. Null port or timeout keeps the default; the
+		/// short overload waits 700 ms.
 		/// </summary>
 		internal static string GetReq(string cmd, int? port, int? to) {
 			var url = "http://localhost:4444/" + cmd;
 			if(port.HasValue)
-				url = url.Replace("4444", port.Value.ToString());
+				url = "http://localhost:" + port.Value + "/" + cmd;
 			var request = (HttpWebRequest)WebRequest.Create(url);
 			if(to.HasValue)
 				request.Timeout = to.Value;
 			request.Method = "GET";
-			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+			using(HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 			if(response.StatusCode == HttpStatusCode.OK) {
 				Stream responseStream = response.GetResponseStream();
 				using(StreamReader sr = new StreamReader(responseStream)) {
@@ -126,6 +126,7 @@ namespace EvreBex.Utils {
 			// The message body keeps only the text before the log marker; the full body, log
 			// included, goes in the attachment.
 			var logPos = body.IndexOf("ЛОГ:");
+			using(smtp)
 			using(MemoryStream stream = new MemoryStream())
 			using(StreamWriter writer = new StreamWriter(stream))
 			using(var mssg = new MailMessage(fromAddr, toAddr) {
