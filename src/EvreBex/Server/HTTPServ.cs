@@ -178,7 +178,7 @@ namespace EvreBex.Server
                 {
                     var im = GetCmds.Intercept(req.PathAndQuery, cl);
                     if (im is string)
-                        return writeOutStr(null, (string)im, "text/html");
+                        return (string)im;
                     x = im as XElement;
                     if (x==null ||  x.Name != "Command")
                         return writeOutXml(null, null, x);
