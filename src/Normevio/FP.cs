@@ -68,7 +68,7 @@ namespace Normevio {
 			if (sock != null) {
 				var s = sock;
 				var stream = new NetworkStream(s);
-				port = new SerialPort(stream, stream, () => s.IsConnected1(), () => s.Available > 0, () => s.CloseSafe());
+				port = new SerialPort(stream, stream, () => s.IsConnected(), () => s.Available > 0, () => s.CloseSafe());
 			} else {
 				if (Client.OpenBT == null)
 					throw new FPException(FPLibError.NO_PRINTER);

@@ -65,9 +65,9 @@ namespace EvreBex.Lab {
 			foreach(string resName in resNames) {
 				// Only resource names that contain "s_" after the first character and also contain
 				// ".xml" are loaded as definitions.
-				var posEnd = resName.IndexOf("s_");
-				var posStart = resName.IndexOf(".xml");
-				if(posEnd > 0 && posStart > 0) {
+				var posStart = resName.IndexOf("s_");
+				var posEnd = resName.IndexOf(".xml");
+				if(posStart > 0 && posEnd > 0) {
 					try {
 						using(Stream stream = ass.GetManifestResourceStream(resName))
 						using(StreamReader reader = new StreamReader(stream)) {
@@ -425,13 +425,13 @@ namespace EvreBex.Lab {
 							var ca = arg.DecimalFormat.ToCharArray();
 							// Counts format characters other than '0' and '.', so "0.00" counts 0
 							// and "0.00!" counts 1.
-							var clecks = ca.Count(cc => cc != '0' && cc != '.');
-							if(clecks > 1) {
+							var extraChars = ca.Count(cc => cc != '0' && cc != '.');
+							if(extraChars > 1) {
 								// len  "{1:n2}" or  "{1:n}",   anything more is such behavior is indefined
 								//Received definitions by server are with obsolete version. Please update the service software.
 								goto default;
 							}
-							if(clecks == 1) {
+							if(extraChars == 1) {
 								// {1:n0!} where exclamation mark is additional char that should be removed when arg Val is 0.
 								char lastChar = ca[ca.Length - 1];
 								// The extra trailing character is cut from the format and added

@@ -313,7 +313,7 @@ namespace EvreBex.Server
                     int ste1 = 0;
                     byte[] resp = new byte[5]; // Create a receive buffer.
 
-                    if (!sock.IsConnected1())
+                    if (!sock.IsConnected())
                     {
                         sock.CloseSafe();
                         throw new ServException(ErrorCode.ServSockConnectionFailed, "Socket is not connected");
@@ -321,7 +321,7 @@ namespace EvreBex.Server
 
                     // Clears stale bytes so the first reply read belongs to this ping.
                     sock.DiscardBuf();
-                    Ext.Send(sock, pa);
+                    Ext.Send(sock, ping);
 
                     Log.Info(this + "Send ping 1. Waiting pong 1... ");
                     if (sock.WaitAvlb(FP.ping_user_to ?? 2222) == 0)
@@ -343,7 +343,7 @@ namespace EvreBex.Server
                         // the result; e.g. "123456" is sent as 7 bytes.
                         string pass = (settings.password ?? "blabla") + "\n";
                         sock.Send(Encoding.ASCII.GetBytes(pass));
-                        Ext.Send(sock, pa);
+                        Ext.Send(sock, ping);
 
                         Log.Info(this + "Send ping 2. Waiting authentication... ");
                         if (sock.WaitAvlb(FP.ping_user_to ?? 4222) == 0)
@@ -404,13 +404,13 @@ namespace EvreBex.Server
         /// <summary>
         /// Single 0x09 byte used as ping and keep-alive.
         /// </summary>
-        static byte[] pa = new byte[] { 9 };
+        static byte[] ping = new byte[] { 9 };
 
         /// <summary>
         /// Must call before or inside lock(sync_FDaccess)
         /// </summary>
         internal void KeepFDAlive_with_0x09() {
-            fpLast.port.Write(pa, 0, pa.Length);
+            fpLast.port.Write(ping, 0, ping.Length);
         }
         public void ShutDown() {
             closeFPLast();

@@ -134,7 +134,7 @@ namespace EvreBex.Server
             return started;
         }
 
-        private void di(object ff)
+        private void waitForContext(object state)
         {
             try
             {
@@ -722,7 +722,7 @@ namespace EvreBex.Server
                );
 
         }
-        int c= 0;
+        int keepAliveTicks = 0;
 
        void  start_keep_all_clientsFD_connected()
         {
@@ -731,7 +731,7 @@ namespace EvreBex.Server
             {
                 try
                 {
-                    c++;
+                    keepAliveTicks++;
                     Client.All.ForEach(client =>
                     {
                         if (client.HasPort() &&
@@ -746,7 +746,7 @@ namespace EvreBex.Server
                                 {
                                     try
                                     {
-                                        if (c % 10 == 0)
+                                        if (keepAliveTicks % 10 == 0)
                                         {
                                             Log.Info(client + " signal FD. " + DateTime.Now.ToString("HH:mm:ss"));
                                         }
@@ -763,7 +763,7 @@ namespace EvreBex.Server
                                 }
                             }
                             catch (Exception e) 
-                            { if (c % 10 == 0) Log.Err(client +"signal FD err:" + e.Message); }
+                            { if (keepAliveTicks % 10 == 0) Log.Err(client +"signal FD err:" + e.Message); }
                             finally
                             {
 

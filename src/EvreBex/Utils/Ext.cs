@@ -42,7 +42,7 @@ namespace EvreBex.Utils {
 			return dt;
 		}
 
-		internal static Boolean IsConnected1(this Socket s) {
+		internal static Boolean IsConnected(this Socket s) {
 			// A readable socket with zero bytes available means the peer closed the connection, so
 			// this counts as disconnected; Poll waits at most 1000 microseconds.
 			return !((s.Poll(1000, SelectMode.SelectRead) && (s.Available == 0)) || !s.Connected);
