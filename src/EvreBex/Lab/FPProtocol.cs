@@ -255,7 +255,7 @@ namespace EvreBex.Lab {
 					break;
 				case "Status":
 					//soft errors, hardware errors, port status, etc..
-					var arr = enc.GetBytes(fpres).ToArray();
+					var arr = enc.GetBytes(fpres);
 					var bi = int.Parse(xr.GetAttributeValue("Byte"));
 					var bb = int.Parse(xr.GetAttributeValue("Bit"));
 					try {

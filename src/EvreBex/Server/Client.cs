@@ -329,7 +329,7 @@ namespace EvreBex.Server
                         sock.CloseSafe();
                         throw new ServException(ErrorCode.ServTCPAuth, "Missing first ping answer ");
                     }
-                    var rec = sock.Receive(resp, resp.Length, SocketFlags.None); 
+                    sock.Receive(resp, resp.Length, SocketFlags.None); 
 
                     Log.Info(this + "Pong 1: 0x" + resp[0].ToString("X2") + " 0x" + resp[1].ToString("X2"));
 
@@ -404,7 +404,7 @@ namespace EvreBex.Server
         /// <summary>
         /// Single 0x09 byte used as ping and keep-alive.
         /// </summary>
-        static byte[] ping = new byte[] { 9 };
+        static byte[] ping = new byte[] { FP.PING };
 
         /// <summary>
         /// Must call before or inside lock(sync_FDaccess)

@@ -85,7 +85,7 @@ namespace EvreBex.Server
             {
                 try
                 {
-                    IPAddress ipa = IPAddress.Parse(ip);
+                    IPAddress.Parse(ip);
                     port = int.Parse(_port);
                 }
                 catch (Exception e)

@@ -152,7 +152,6 @@ namespace EvreBex.Server
         private static string getcmds()
         {
             var cmds = Command.All.Values
-                .Select(cm => cm)
                 .Where(cm => !string.IsNullOrEmpty(cm.XmlRaw))
                 .Select(cmd =>
                 {
@@ -207,7 +206,6 @@ namespace EvreBex.Server
         private static object api()
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string result = "";
 
             using (Stream rsIndex = assembly.GetManifestResourceStream("QuaviToMobileServer.index.html"))
                 using (Stream rsJs = assembly.GetManifestResourceStream("QuaviToMobileServer.js.js"))
@@ -219,8 +217,7 @@ namespace EvreBex.Server
                         using (StreamReader reader2 = new StreamReader(rsJs))
                             js = reader2.ReadToEnd();
 
-                        result = index.Replace(@"<script src=""js.js""></script>", "<script>" + js + "</script>");
-                        return result;
+                        return index.Replace(@"<script src=""js.js""></script>", "<script>" + js + "</script>");
                     }
         }
         private static string def_log = "log(on=?)";
@@ -355,7 +352,7 @@ namespace EvreBex.Server
                         case "ip":
                             try
                             {
-                                IPAddress ipa = IPAddress.Parse(val);
+                                IPAddress.Parse(val);
                             }
                             catch (Exception err1)
                             {

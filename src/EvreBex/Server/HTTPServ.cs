@@ -555,8 +555,7 @@ namespace EvreBex.Server
                                                 }
                                             }
                                         }
-                                        var res1 = Convert.ToBase64String(resultBytesList.ToArray());
-                                        return res1;
+                                        return Convert.ToBase64String(resultBytesList.ToArray());
                                     }
                                     finally
                                     {
@@ -639,7 +638,7 @@ namespace EvreBex.Server
                         catch (TimeoutException te)
                         {
                             throw new ServException(ErrorCode.FPException, te, "Reading byte from FP timed out.FPLibError:0x102")
-                            { STE1 = 0, STE2 = 0, FPLibErrorCode = 0x102 };
+                            { STE1 = 0, STE2 = 0, FPLibErrorCode = (int)FPLibError.TIMEOUT };
                         }
                         catch (IOException e)
                         {

@@ -35,11 +35,10 @@ namespace EvreBex.Utils {
 		}
 
 		public static DateTime s2dt(this String str) {
-			var dt = DateTime.ParseExact(str, new String[]{"dd-MM-yyyy",
+			return DateTime.ParseExact(str, new String[]{"dd-MM-yyyy",
 					"dd-MM-yyyy HH:mm", "dd-MM-yyyy HH:mm:ss"},
 				System.Globalization.CultureInfo.InvariantCulture,
 				System.Globalization.DateTimeStyles.AllowTrailingWhite);
-			return dt;
 		}
 
 		internal static Boolean IsConnected(this Socket s) {
@@ -104,10 +103,9 @@ namespace EvreBex.Utils {
 				// Takes the text after the last ":line " and returns 0 when there is none, it is
 				// not a number, or StackTrace is null.
 				var errLineDecorStart = ex.StackTrace.LastIndexOf(":line ");
-				if (!(errLineDecorStart == -1)) {
+				if (errLineDecorStart != -1) {
 					var strLn = ex.StackTrace.Substring(errLineDecorStart + (":line ").Length);
-					if (Int32.TryParse(strLn, out res)) {
-					}
+					Int32.TryParse(strLn, out res);
 				}
 			} catch { }
 			return res;
@@ -130,8 +128,7 @@ namespace EvreBex.Utils {
 			return GetAttributeValue(xel, attrName).ToLower();
 		}
 		internal static String GetAttributeValue(this XElement xel, String attrName) {
-			var res = xel.Attribute(attrName).Value;
-			return res;
+			return xel.Attribute(attrName).Value;
 		}
 		static System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("en-US");
 		private static readonly Type[] _writeTypes = {

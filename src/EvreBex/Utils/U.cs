@@ -10,10 +10,7 @@ using EvreBex.Common;
 using EvreBex.Lab;
 
 namespace EvreBex.Utils {
-	using System.IO;
-	using System.Net;
 	using System.Net.Mail;
-	using System.Text;
 
 	[System.Reflection.Obfuscation(Feature = "renaming", ApplyToMembers = true)]
 	internal class U {
