@@ -516,9 +516,9 @@ namespace EvreBex.Lab {
 				while((ind = r.IndexOf("[0x", indSlf++)) > -1) {
 					if(r.Length >= ind + 5 + 1) {
 						byte hex;
-						if(r[ind + 5] == ']' && Byte.TryParse(r.Substring(ind + 3, 2), System.Globalization.NumberStyles.HexNumber, null, out hex)) {
+						var str0x = r.Substring(ind + 3, 2);
+						if(r[ind + 5] == ']' && Byte.TryParse(str0x, System.Globalization.NumberStyles.HexNumber, null, out hex)) {
 							var a = r.Substring(0, ind);
-							var str0x = r.Substring(ind + 3, 2);
 							var b = r.Substring(ind + 6);
 							var s = Normevio.FP.TextEncoding.GetString(new byte[] { hex });
 							r = a + s + b;
